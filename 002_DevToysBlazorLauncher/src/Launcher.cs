@@ -216,3 +216,14 @@ public sealed record LauncherUpdateProgress(
 public sealed record LauncherPreparedUpdate(
     string Workspace,
     LauncherUpdateRelease Release);
+
+/// <summary>
+/// The latest toolbox release as the store reports it; Size and Sha256 describe the Setup.exe
+/// that DownloadUrl names under the store path.
+/// </summary>
+public sealed record LauncherUpdateRelease(
+    string Version,
+    long Size,
+    string Sha256,
+    [property: System.Text.Json.Serialization.JsonPropertyName("download_url")] string DownloadUrl,
+    string Notes);

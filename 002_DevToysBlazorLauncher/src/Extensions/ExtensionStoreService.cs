@@ -33,7 +33,7 @@ public sealed class ExtensionStoreService : IExtensionStoreService, IDisposable
     public event EventHandler? Changed;
 
     public const string OfficialServerUrl = "https://store.example";
-    public string ServerUrl => OfficialServerUrl;
+    public string ServerUrl { get; }
     public string Platform { get; }
     public string InstallationDirectory { get; }
     /// <summary>
@@ -51,8 +51,10 @@ public sealed class ExtensionStoreService : IExtensionStoreService, IDisposable
     public ExtensionStoreService(
         string dataDirectory,
         Func<string, bool>? isRunning = null,
-        Action<ProcessStartInfo>? start = null)
+        Action<ProcessStartInfo>? start = null,
+        string serverUrl = OfficialServerUrl)
     {
+        ServerUrl = serverUrl;
         // Made absolute so the prefix check in ReadState compares full paths.
         InstallationDirectory = Path.GetFullPath(Path.Combine(dataDirectory, "Extensions"));
         ExtensionContract.EnsureNoLinks(InstallationDirectory);
@@ -148,7 +150,7 @@ public sealed class ExtensionStoreService : IExtensionStoreService, IDisposable
     /// <summary>
     /// A new client per call; each caller disposes it.
     /// </summary>
-    private static StoreClient Client() => new(OfficialServerUrl);
+    private StoreClient Client() => new(ServerUrl);
     public async Task<StorePage> BrowseAsync(string? search, string? category, int page, CancellationToken cancellationToken)
     {
         using var client = Client();

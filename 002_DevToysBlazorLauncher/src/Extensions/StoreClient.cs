@@ -60,6 +60,8 @@ public sealed class StoreClient : IDisposable
     {ExtensionContract.ValidateIdentity(id);return GetAsync<StoreExtension>("extensions/"+Uri.EscapeDataString(id),token);}
     public Task<StoreVersion?> CurrentAsync(string id,string platform,CancellationToken token)
     {ExtensionContract.ValidateIdentity(id);return GetAsync<StoreVersion>("extensions/"+Uri.EscapeDataString(id)+"/current?platform="+Uri.EscapeDataString(platform),token);}
+    public Task<LauncherUpdateRelease?> LatestReleaseAsync(string platform,CancellationToken token) =>
+        GetAsync<LauncherUpdateRelease>("toolbox/latest?platform="+Uri.EscapeDataString(platform),token);
     async Task<T> GetAsync<T>(string path,CancellationToken token)
     {
         // The linked source cancels on either the caller's token or 30 seconds, covering both the
