@@ -6,6 +6,7 @@
  * not stop the scan. Cancellation is checked per directory and per file and ends the scan by
  * throwing.
  */
+using System.IO;
 using DevToys.Blazor.Launcher;
 
 namespace DevToys.Windows.Launcher;
