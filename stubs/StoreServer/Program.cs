@@ -13,8 +13,10 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 
-var builder = WebApplication.CreateBuilder(args);
-var folder = Path.GetFullPath(args.FirstOrDefault(a => !a.StartsWith('-')) ?? Environment.GetEnvironmentVariable("TOOLBOX_STORE_PACKAGES") ?? "packages");
+// The folder argument is kept from the host's settings, which would read "/path" as a switch.
+var folderArgument = args.FirstOrDefault(a => !a.StartsWith('-'));
+var builder = WebApplication.CreateBuilder([.. args.Where(a => a != folderArgument)]);
+var folder = Path.GetFullPath(folderArgument ?? Environment.GetEnvironmentVariable("TOOLBOX_STORE_PACKAGES") ?? "packages");
 var app = builder.Build();
 const string Api = "/tools/extension_store/api/";
 var releaseName = new Regex(@"\APersonalToolbox-(\d+\.\d+\.\d+)-win-x64-Setup\.exe\z");
