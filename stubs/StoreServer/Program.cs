@@ -56,7 +56,7 @@ List<Package> Current(IEnumerable<Package> versions) =>
 object Extension(IGrouping<string, Package> group)
 {
     var latest = group.MaxBy(p => System.Version.Parse(p.Version))!;
-    return new { id = group.Key, latest.Name, latest.Summary, latest.Category, icon_url = "", current_versions = Current(group).Select(Version).ToArray(), latest.Description };
+    return new { id = group.Key, latest.Name, latest.Summary, latest.Category, icon_url = (string?)null, current_versions = Current(group).Select(Version).ToArray(), latest.Description };
 }
 IResult Ok(object data) => Results.Json(new { ok = true, data });
 IResult Missing() => Results.Json(new { ok = false, data = (object?)null }, statusCode: 404);
