@@ -48,7 +48,7 @@ object Version(Package p)
     return new
     {
         id = BitConverter.ToInt64(Convert.FromHexString(sha), 0) & 0x7FFF_FFFF_FFFF | 1, extension_id = p.Id, version = p.Version, platform = p.Platform, size, sha256 = sha,
-        notes = p.Notes, published_at = new DateTimeOffset(file.LastWriteTimeUtc), is_current = true, download_url = Api + "downloads/" + Uri.EscapeDataString(file.Name), schema_version = 2,
+        notes = p.Notes, published_at = new DateTimeOffset(file.LastWriteTimeUtc), is_current = true, download_url = DownloadUrl(file.Name), schema_version = 2,
     };
 }
 List<Package> Current(IEnumerable<Package> versions) =>
@@ -58,6 +58,7 @@ object Extension(IGrouping<string, Package> group)
     var latest = group.MaxBy(p => System.Version.Parse(p.Version))!;
     return new { id = group.Key, latest.Name, latest.Summary, latest.Category, icon_url = (string?)null, current_versions = Current(group).Select(Version).ToArray(), latest.Description };
 }
+string DownloadUrl(string name) => Api + "downloads/" + Uri.EscapeDataString(name);
 IResult Ok(object data) => Results.Json(new { ok = true, data });
 IResult Missing() => Results.Json(new { ok = false, data = (object?)null }, statusCode: 404);
 
@@ -83,7 +84,7 @@ app.MapGet(Api + "toolbox/latest", (string? platform) =>
         .MaxBy(n => System.Version.Parse(releaseName.Match(n!).Groups[1].Value)) : null;
     if (latest is null) return Missing();
     var path = Path.Combine(folder, latest); var (size, sha) = Measure(path);
-    return Ok(new { version = releaseName.Match(latest).Groups[1].Value, size, sha256 = sha, download_url = Api + "downloads/" + Uri.EscapeDataString(latest),
+    return Ok(new { version = releaseName.Match(latest).Groups[1].Value, size, sha256 = sha, download_url = DownloadUrl(latest),
         notes = File.Exists(path + ".txt") ? File.ReadAllText(path + ".txt") : "" });
 });
 // Only a file directly in the folder is served: the name is compared with the folder's own list.

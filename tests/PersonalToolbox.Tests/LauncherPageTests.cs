@@ -18,6 +18,12 @@ public class LauncherPageTests
         await page.Find("section[aria-label=分类名称] button.primary").ClickAsync(new());
     }
 
+    private static async Task SaveEntry(IRenderedComponent<LauncherPage> page, string? category = null)
+    {
+        if (category is not null) await page.Find("section[aria-label=程序信息] select").ChangeAsync(new ChangeEventArgs { Value = category });
+        await page.Find("section[aria-label=程序信息] button.primary").ClickAsync(new());
+    }
+
     [Fact]
     public async Task EntriesAreAddedEditedFavouredAndRemovedThroughThePage()
     {
@@ -29,14 +35,13 @@ public class LauncherPageTests
         await page.Press("添加程序");
         box.PickedProgram = program;
         await page.Press("浏览");
-        await page.Find("section[aria-label=程序信息] select").ChangeAsync(new ChangeEventArgs { Value = "常用" });
-        await page.Find("section[aria-label=程序信息] button.primary").ClickAsync(new());
+        await SaveEntry(page, "常用");
         var entry = box.Saved().GetProperty("Entries")[0];
         Assert.Equal(("记事本", program, "常用"), (entry.GetProperty("Name").GetString(), entry.GetProperty("Path").GetString(), entry.GetProperty("Category").GetString()));
 
         await page.Press("编辑");
         await page.FindAll("section[aria-label=程序信息] input")[2].ChangeAsync(new ChangeEventArgs { Value = "--quiet" });
-        await page.Find("section[aria-label=程序信息] button.primary").ClickAsync(new());
+        await SaveEntry(page);
         Assert.Equal("--quiet", box.Saved().GetProperty("Entries")[0].GetProperty("Arguments").GetString());
 
         await page.Find("button[aria-label='收藏 记事本']").ClickAsync(new());
@@ -93,8 +98,7 @@ public class LauncherPageTests
         Assert.Contains("missing", page.Find(".launcher-warning").TextContent);
 
         await page.FindAll(".launcher-candidate button")[0].ClickAsync(new());
-        await page.Find("section[aria-label=程序信息] select").ChangeAsync(new ChangeEventArgs { Value = "工具" });
-        await page.Find("section[aria-label=程序信息] button.primary").ClickAsync(new());
+        await SaveEntry(page, "工具");
         Assert.Single(page.FindAll(".launcher-candidate"));
 
         await page.Press("全部程序");

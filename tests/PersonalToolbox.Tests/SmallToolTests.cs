@@ -18,12 +18,21 @@ public class SmallToolTests
         return tool.Find($"textarea[aria-label='{resultLabel}']").GetAttribute("value");
     }
 
+    /// <summary>
+    /// Opens a small tool from the launcher page's navigation, as a user does.
+    /// </summary>
+    private static async Task<IRenderedComponent<LauncherPage>> Open(Toolbox box, string tool)
+    {
+        var page = box.Context.Render<LauncherPage>();
+        await page.Press(tool);
+        return page;
+    }
+
     [Fact]
     public async Task Base64EncodesAndDecodesUtf8AndCopiesTheResult()
     {
         using var box = new Toolbox();
-        var page = box.Context.Render<LauncherPage>();
-        await page.Press("Base64 转换器");
+        var page = await Open(box, "Base64 转换器");
         var tool = page.FindComponents<LauncherTextTool>()[0];
 
         Assert.Equal("5Liq5Lq65bel5YW3566xIG9r", await Convert(tool, "个人工具箱 ok", "Base64 输入", "编码", "Base64 结果"));
@@ -42,8 +51,7 @@ public class SmallToolTests
     public async Task JsonIsIndentedAndBadJsonShowsTheParserPlace()
     {
         using var box = new Toolbox();
-        var page = box.Context.Render<LauncherPage>();
-        await page.Press("JSON 格式化");
+        var page = await Open(box, "JSON 格式化");
         var tool = page.FindComponents<LauncherTextTool>()[1];
 
         var result = await Convert(tool, "{\"a\":[1,2],\"名\":\"值\"}", "JSON 输入", "校验并格式化", "JSON 结果");
@@ -59,8 +67,7 @@ public class SmallToolTests
     public async Task FourByteTextConvertsBothWaysAndRefusesBadInput()
     {
         using var box = new Toolbox();
-        var page = box.Context.Render<LauncherPage>();
-        await page.Press("256 进制转换器");
+        var page = await Open(box, "256 进制转换器");
         var tool = page.FindComponent<LauncherFourByteTool>();
 
         Assert.Equal("1633837924", await Convert(tool, "abcd", "256 进制输入", "字符串 → 整数", "256 进制结果"));
@@ -77,8 +84,7 @@ public class SmallToolTests
     public async Task IniListsSectionsAndMembersAndNamesTheBadLine()
     {
         using var box = new Toolbox();
-        var page = box.Context.Render<LauncherPage>();
-        await page.Press("INI 格式转换器");
+        var page = await Open(box, "INI 格式转换器");
         var tool = page.FindComponent<LauncherIniTool>();
         var input = tool.Find("textarea[aria-label='INI 输入']");
 
