@@ -2,10 +2,12 @@
  * The extension store through ExtensionStoreService against the running stand-in, with packages
  * the tests publish into its folder.
  */
+using System.Reflection;
 using Bunit;
 using DevToys.Blazor.Launcher;
 using DevToys.Blazor.Launcher.Extensions;
 using Microsoft.AspNetCore.Components;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace PersonalToolbox.Tests;
 
@@ -101,8 +103,40 @@ public class ExtensionStoreTests
         var changed = await Assert.ThrowsAnyAsync<Exception>(() => box.Store.RemoveAsync(keep));
         Assert.Contains("已变化", changed.Message);
 
-        await box.Store.RemoveAsync(await box.Store.PreviewRemovalAsync(id, false));
+        // Through the removal dialog: the delete-data preview, answered after the box is unchecked
+        // again, must not replace the keep-data one that confirm then uses.
+        var held = DispatchProxy.Create<IExtensionStoreService, HeldDeletePreviews>();
+        ((HeldDeletePreviews)held).Store = box.Store;
+        box.Context.Services.AddSingleton(held);
+        var store = box.Context.Render<ExtensionStore>();
+        store.WaitForAssertion(() => Assert.NotEmpty(store.FindAll(".extension-card")));
+        await store.Press("已安装");
+        await store.Press("管理");
+        await store.Press("卸载");
+        var late = store.Find("input[type=checkbox]").ChangeAsync(new ChangeEventArgs { Value = true });
+        await store.Find("input[type=checkbox]").ChangeAsync(new ChangeEventArgs { Value = false });
+        ((HeldDeletePreviews)held).Release.SetResult();
+        await late;
+        await store.Press("确认卸载");
         Assert.Empty(box.Store.Installed);
         Assert.Equal("我的数据", File.ReadAllText(Path.Combine(directory, "app", "data", "keep.txt")));
+    }
+}
+
+/// <summary>
+/// Hands every call on to the store, holding the delete-data previews until Release is set.
+/// </summary>
+public class HeldDeletePreviews : DispatchProxy
+{
+    public IExtensionStoreService Store = null!;
+    public TaskCompletionSource Release { get; } = new();
+
+    protected override object? Invoke(MethodInfo? method, object?[]? args) =>
+        method!.Name == nameof(IExtensionStoreService.PreviewRemovalAsync) && args![1] is true ? Held((string)args[0]!) : method.Invoke(Store, args);
+
+    private async Task<RemovalPreview> Held(string id)
+    {
+        await Release.Task;
+        return await Store.PreviewRemovalAsync(id, true);
     }
 }

@@ -452,14 +452,22 @@ public class ExtensionStore : ComponentBase, IDisposable
 
     /// <summary>
     /// The preview depends on _deleteData, so it is fetched again on every mode change. Clearing it
-    /// first keeps the confirm button disabled until the new preview arrives.
+    /// first keeps the confirm button disabled until the new preview arrives. A preview or error
+    /// that arrives after the id or mode has changed again is dropped, so a slower older request
+    /// cannot make confirm remove with the other mode.
     /// </summary>
     private async Task PreviewRemoval()
     {
         _removal = null;
         _dialogError = null;
-        try { _removal = await Store.PreviewRemovalAsync(_removalId!, _deleteData); }
-        catch (Exception ex) { _dialogError = ex.Message; }
+        string id = _removalId!;
+        bool deleteData = _deleteData;
+        try
+        {
+            var preview = await Store.PreviewRemovalAsync(id, deleteData);
+            if (id == _removalId && deleteData == _deleteData) _removal = preview;
+        }
+        catch (Exception ex) { if (id == _removalId && deleteData == _deleteData) _dialogError = ex.Message; }
     }
 
     private void CancelRemoval()

@@ -128,13 +128,13 @@ public sealed class ExtensionArchive : IDisposable
 
     /// <summary>
     /// Walks objects and arrays recursively, so duplicate property names are caught at any depth,
-    /// and compares names ordinally.
+    /// and compares names ignoring case, as the case-insensitive deserialization binds them.
     /// </summary>
     private static void ValidateJson(JsonElement element)
     {
         if (element.ValueKind == JsonValueKind.Object)
         {
-            var names = new HashSet<string>(StringComparer.Ordinal);
+            var names = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             foreach (var property in element.EnumerateObject()) { if (!names.Add(property.Name)) throw new InvalidDataException("清单包含重复字段。"); ValidateJson(property.Value); }
         }
         else if (element.ValueKind == JsonValueKind.Array) foreach (var value in element.EnumerateArray()) ValidateJson(value);
