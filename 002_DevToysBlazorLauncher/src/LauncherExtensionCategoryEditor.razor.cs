@@ -7,7 +7,6 @@
  * save is running. A successful save invokes OnClose; a failure keeps the dialog open and shows
  * the exception message.
  */
-using DevToys.Blazor.Launcher;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;

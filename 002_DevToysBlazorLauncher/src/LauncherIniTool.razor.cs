@@ -184,8 +184,8 @@ public class LauncherIniTool : ComponentBase, IDisposable
                         builder.AddAttribute(82, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => CopyText(member.Name, "成员名")));
                         builder.OpenComponent<FontIcon>(83);
                         builder.AddComponentParameter(84, "Glyph", 62251);
-                        builder.AddComponentParameter(85, "Width", (int?)14);
-                        builder.AddComponentParameter(86, "Height", (int?)14);
+                        builder.AddComponentParameter(85, "Width", 14);
+                        builder.AddComponentParameter(86, "Height", 14);
                         builder.CloseComponent();
                         builder.CloseElement();
                         builder.CloseElement();
@@ -216,8 +216,8 @@ public class LauncherIniTool : ComponentBase, IDisposable
                         builder.AddAttribute(100, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => CopyText(member.Value, "值")));
                         builder.OpenComponent<FontIcon>(101);
                         builder.AddComponentParameter(102, "Glyph", 62251);
-                        builder.AddComponentParameter(103, "Width", (int?)14);
-                        builder.AddComponentParameter(104, "Height", (int?)14);
+                        builder.AddComponentParameter(103, "Width", 14);
+                        builder.AddComponentParameter(104, "Height", 14);
                         builder.CloseComponent();
                         builder.CloseElement();
                         builder.CloseElement();

@@ -36,13 +36,13 @@ public static class DockGeometry
     /// Example: a ball at Left 10 in an area starting at 0 gives 10, which is within 24, so the
     /// result is Left. If every distance is above the threshold, the result is None.
     /// </summary>
-    public static DockEdge FindEdge(DockArea strip, DockArea area, double threshold = 24)
+    public static DockEdge FindEdge(DockArea ball, DockArea area, double threshold = 24)
     {
         var edge = new[] {
-            (DockEdge.Left, Math.Abs(strip.Left - area.Left)),
-            (DockEdge.Right, Math.Abs(strip.Right - area.Right)),
-            (DockEdge.Top, Math.Abs(strip.Top - area.Top)),
-            (DockEdge.Bottom, Math.Abs(strip.Bottom - area.Bottom))
+            (DockEdge.Left, Math.Abs(ball.Left - area.Left)),
+            (DockEdge.Right, Math.Abs(ball.Right - area.Right)),
+            (DockEdge.Top, Math.Abs(ball.Top - area.Top)),
+            (DockEdge.Bottom, Math.Abs(ball.Bottom - area.Bottom))
         }.MinBy(d => d.Item2);
         return edge.Item2 <= threshold ? edge.Item1 : DockEdge.None;
     }
@@ -51,10 +51,10 @@ public static class DockGeometry
     /// keeps Clamp's maximum from falling below its minimum when the area is smaller than the ball,
     /// because Clamp throws in that case.
     /// </summary>
-    public static DockArea Snap(DockArea strip, DockArea area, DockEdge edge)
+    public static DockArea Snap(DockArea ball, DockArea area, DockEdge edge)
     {
-        var left = Math.Clamp(strip.Left, area.Left, Math.Max(area.Left, area.Right - BallSize));
-        var top = Math.Clamp(strip.Top, area.Top, Math.Max(area.Top, area.Bottom - BallSize));
+        var left = Math.Clamp(ball.Left, area.Left, Math.Max(area.Left, area.Right - BallSize));
+        var top = Math.Clamp(ball.Top, area.Top, Math.Max(area.Top, area.Bottom - BallSize));
         if (edge == DockEdge.Left) left = area.Left;
         if (edge == DockEdge.Right) left = area.Right - BallSize;
         if (edge == DockEdge.Top) top = area.Top;
@@ -68,13 +68,13 @@ public static class DockGeometry
     /// order. Example: with no free space on the right and 1852 on the left, the Right candidate
     /// gets width 1100.
     /// </summary>
-    public static DockArea Expand(DockArea strip, DockArea area, DockEdge edge)
+    public static DockArea Expand(DockArea ball, DockArea area, DockEdge edge)
     {
         var width = Math.Min(1100, area.Width); var height = Math.Min(720, area.Height);
-        var left = Math.Max(0, strip.Left - area.Left - PanelGap);
-        var right = Math.Max(0, area.Right - strip.Right - PanelGap);
-        var top = Math.Max(0, strip.Top - area.Top - PanelGap);
-        var bottom = Math.Max(0, area.Bottom - strip.Bottom - PanelGap);
+        var left = Math.Max(0, ball.Left - area.Left - PanelGap);
+        var right = Math.Max(0, area.Right - ball.Right - PanelGap);
+        var top = Math.Max(0, ball.Top - area.Top - PanelGap);
+        var bottom = Math.Max(0, area.Bottom - ball.Bottom - PanelGap);
         var choice = new[] {
             (DockEdge.Left, Math.Min(width, right), height),
             (DockEdge.Right, Math.Min(width, left), height),
@@ -85,14 +85,14 @@ public static class DockGeometry
         // left edge. For Top and Bottom the panel is aligned with the ball, and the clamp keeps it
         // inside the area; this is valid because the width never exceeds the area width.
         var x = choice.Item1 switch {
-            DockEdge.Left => strip.Right + PanelGap,
-            DockEdge.Right => strip.Left - PanelGap - choice.Item2,
-            _ => Math.Clamp(strip.Left, area.Left, area.Right - choice.Item2)
+            DockEdge.Left => ball.Right + PanelGap,
+            DockEdge.Right => ball.Left - PanelGap - choice.Item2,
+            _ => Math.Clamp(ball.Left, area.Left, area.Right - choice.Item2)
         };
         var y = choice.Item1 switch {
-            DockEdge.Top => strip.Bottom + PanelGap,
-            DockEdge.Bottom => strip.Top - PanelGap - choice.Item3,
-            _ => Math.Clamp(strip.Top, area.Top, area.Bottom - choice.Item3)
+            DockEdge.Top => ball.Bottom + PanelGap,
+            DockEdge.Bottom => ball.Top - PanelGap - choice.Item3,
+            _ => Math.Clamp(ball.Top, area.Top, area.Bottom - choice.Item3)
         };
         return new(x, y, choice.Item2, choice.Item3);
     }
@@ -149,12 +149,12 @@ public sealed class DockController : IDisposable
         _button = new Button {
             Content = art, Cursor = Cursors.Hand,
             Template = new(typeof(Button)) { VisualTree = new(typeof(ContentPresenter)) },
-            Clip = new EllipseGeometry(new Rect(0, 0, 56, 56))
+            Clip = new EllipseGeometry(new Rect(0, 0, DockGeometry.BallSize, DockGeometry.BallSize))
         };
         // A borderless transparent window makes only the clipped round button visible.
         // ShowActivated false keeps the ball from taking focus when it appears.
         _ball = new Window {
-            Title = "个人工具箱 · 悬浮球", Width = 56, Height = 56, WindowStyle = WindowStyle.None,
+            Title = "个人工具箱 · 悬浮球", Width = DockGeometry.BallSize, Height = DockGeometry.BallSize, WindowStyle = WindowStyle.None,
             ResizeMode = ResizeMode.NoResize, Topmost = true, ShowInTaskbar = false,
             ShowActivated = false, Background = Brushes.Transparent, AllowsTransparency = true,
             Content = _button
@@ -187,9 +187,9 @@ public sealed class DockController : IDisposable
     {
         if (IsActive) return;
         _originalState = _main.WindowState;
-        var current = _main.WindowState == WindowState.Normal
+        _original = _main.WindowState == WindowState.Normal
             ? new DockArea(_main.Left, _main.Top, _main.Width, _main.Height) : new DockArea(_main.RestoreBounds.X, _main.RestoreBounds.Y, _main.RestoreBounds.Width, _main.RestoreBounds.Height);
-        _original = current; _originalTopmost = _main.Topmost;
+        _originalTopmost = _main.Topmost;
         _originalMinWidth = _main.MinWidth; _originalMinHeight = _main.MinHeight;
         _main.MinWidth = 0; _main.MinHeight = 0;
         var area = WorkArea(_main);

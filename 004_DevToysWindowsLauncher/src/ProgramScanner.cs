@@ -26,8 +26,8 @@ public static class ProgramScanner
         List<string> warnings = [];
         // The stack makes the walk depth-first, but the output order comes only from the final
         // sort.
-        Stack<string> queue = new(configuration.ScanDirectories.Select(Path.GetFullPath));
-        while (queue.TryPop(out string? directory))
+        Stack<string> pending = new(configuration.ScanDirectories.Select(Path.GetFullPath));
+        while (pending.TryPop(out string? directory))
         {
             cancellationToken.ThrowIfCancellationRequested();
             // Skips a directory reached twice, for example a root listed twice in the
@@ -62,7 +62,7 @@ public static class ProgramScanner
                 {
                     foreach (string child in Directory.EnumerateDirectories(directory))
                     {
-                        queue.Push(child);
+                        pending.Push(child);
                     }
                 }
             }

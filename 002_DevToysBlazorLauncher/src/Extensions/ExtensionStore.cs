@@ -273,8 +273,8 @@ public class ExtensionStore : ComponentBase, IDisposable
 
             // The installed and updates tabs have no paging: every matching installed entry lands
             // in one list.
-            var local = new System.Collections.Generic.List<StoreExtension>();
-            var failures = new System.Collections.Generic.List<string>();
+            var local = new List<StoreExtension>();
+            var failures = new List<string>();
             foreach (var item in Store.Installed)
             {
                 // Category must match exactly. The search text matches the name ignoring case
@@ -757,8 +757,8 @@ public class ExtensionStore : ComponentBase, IDisposable
         {
             builder.OpenComponent<FontIcon>(95);
             builder.AddComponentParameter(96, "Glyph", 0xF150);
-            builder.AddComponentParameter(97, "Width", (int?)28);
-            builder.AddComponentParameter(98, "Height", (int?)28);
+            builder.AddComponentParameter(97, "Width", 28);
+            builder.AddComponentParameter(98, "Height", 28);
             builder.CloseComponent();
         }
         builder.CloseElement();

@@ -107,7 +107,7 @@ public sealed class StoreClient : IDisposable
         ExtensionContract.ValidateIdentity(version.ExtensionId);ExtensionContract.ValidateVersion(version.Version);
         // The size must be between 1 byte and 256 MiB, and the checksum must be exactly 64 hex
         // digits.
-        if(version.Id<=0||version.Size<=0||version.Size>256*1024*1024||version.Sha256==null||version.Sha256.Length!=64||version.Sha256.Any(c=>!Uri.IsHexDigit(c)))
+        if(version.Id<=0||version.Size<=0||version.Size>ExtensionContract.MaxPackageSize||version.Sha256==null||version.Sha256.Length!=64||version.Sha256.Any(c=>!Uri.IsHexDigit(c)))
             throw new InvalidDataException("服务端版本大小、校验值或身份无效。");
     }
     public void Dispose() => _http.Dispose();

@@ -45,10 +45,10 @@ public sealed class ExtensionArchive : IDisposable
                 ExtensionContract.ValidatePath(entryPath);
                 if (!paths.Add(entryPath)) throw new InvalidDataException("ZIP 包含重复或大小写冲突的路径。");
                 // Reads the file-type bits of the Unix mode in the upper 16 attribute bits. Only 0
-                // (no Unix mode), 0x4000 (directory) and 0x8000 (regular file) pass, and 0x400 in
-                // the low word is the Windows reparse-point attribute.
+                // (no Unix mode), 0x4000 (directory) and 0x8000 (regular file) pass, and the low
+                // word holds the Windows attributes, where a reparse point fails.
                 int mode = (entry.ExternalAttributes >> 16) & 0xF000;
-                if ((entry.ExternalAttributes & 0x400) != 0 || mode is not (0 or 0x4000 or 0x8000))
+                if ((entry.ExternalAttributes & (int)FileAttributes.ReparsePoint) != 0 || mode is not (0 or 0x4000 or 0x8000))
                     throw new InvalidDataException("ZIP 包含不支持的链接或特殊文件。");
                 if ((mode == 0x4000 && !entry.FullName.EndsWith('/')) || (mode == 0x8000 && entry.FullName.EndsWith('/')))
                     throw new InvalidDataException("ZIP 文件和目录标记不一致。");
